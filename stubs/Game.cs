@@ -244,7 +244,7 @@ public class HitData
 
 public class Skills
 {
-    public enum SkillType { None, WoodCutting, Pickaxes }
+    public enum SkillType { None, Pickaxes }
 }
 
 public class ItemDrop : MonoBehaviour
@@ -256,7 +256,6 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public string m_name;
             public Skills.SkillType m_skillType;
             public bool m_useDurability;
             public int m_toolTier;

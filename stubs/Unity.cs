@@ -177,7 +177,6 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public static float Distance(Vector3 a, Vector3 b) => MathF.Sqrt((a - b).sqrMagnitude);
         public float this[int i] => i == 0 ? x : i == 1 ? y : z;
-        public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
     public struct Vector2
@@ -257,8 +256,8 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public Vector3 center, size = new(1f, 1f, 1f);
-        public Bounds bounds => new(transform.position + center, size);
+        public Vector3 size = new(1f, 1f, 1f);
+        public Bounds bounds => new(transform.position, size);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
@@ -336,9 +335,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
-        public Rect rect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new();
     }
 }
 

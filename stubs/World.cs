@@ -53,7 +53,7 @@ public static class World
         Staged = Object.Instantiate(staged, new Vector3(-10f, 0f, 5f));
         Tree = Object.Instantiate(tree, new Vector3(20f, 0f, 5f));
         Player = Player.m_localPlayer = AddPlayer(new Vector3(0f, 0f, 2f));
-        Player.m_rightItem = new ItemDrop.ItemData { m_shared = { m_name = "Pickaxe", m_skillType = Skills.SkillType.Pickaxes, m_useDurability = true, m_toolTier = 2, m_damages = { m_pickaxe = 30f } } };
+        Player.m_rightItem = new ItemDrop.ItemData { m_shared = { m_skillType = Skills.SkillType.Pickaxes, m_useDurability = true, m_toolTier = 2, m_damages = { m_pickaxe = 30f } } };
         Camera.main = new GameObject("Camera", typeof(Camera)).GetComponent<Camera>();
         Camera.main.transform.SetParent(Player.transform, false);
     }
