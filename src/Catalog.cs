@@ -522,7 +522,7 @@ namespace SharedMining
 
             // A manual hit on a deposit that is being mined together is sent to the server
             // instead of being applied locally.
-            if (view.GetZDO().GetBool("SharedMining.active.v1", false) && hit.GetAttacker() == Player.m_localPlayer && hit.m_damage.m_pickaxe > 0f)
+            if (view.GetZDO().GetBool(Deposit.ActiveKey, false) && hit.GetAttacker() == Player.m_localPlayer && hit.m_damage.m_pickaxe > 0f)
             {
                 int area = rock is MineRock5 mined
                     ? (int)HarmonyLib.AccessTools.Method(typeof(MineRock5), "GetAreaIndex").Invoke(mined, new object[] { hit.m_hitCollider })
@@ -611,13 +611,13 @@ namespace SharedMining
                 view = hover ? hover.GetComponentInParent<ZNetView>() : null;
             }
 
-            if (!view || !view.IsValid() || !view.GetZDO().GetBool("SharedMining.active.v1", false))
+            if (!view || !view.IsValid() || !view.GetZDO().GetBool(Deposit.ActiveKey, false))
             {
                 MiningHud.Hide();
                 return;
             }
 
-            float progress = Mathf.Clamp01(view.GetZDO().GetFloat("SharedMining.progress.v1", 0f));
+            float progress = Mathf.Clamp01(view.GetZDO().GetFloat(Deposit.ProgressKey, 0f));
             ZDO activity = view.GetZDO();
             // The miner count is shown only if activity was stamped within the last 6 seconds of
             // server time; older counts display as 0.

@@ -142,9 +142,9 @@ internal sealed class Deposit
                 using IDisposable mining = MiningCompatibility.Scope(Data.GetFloat("SharedMining.factor." + i, 0f));
                 HitData hit = source.Clone();
                 // One point more than the remaining health, so a single hit always takes the part
-                // below zero; tool tier 32767 gets past any minimum-tier check.
+                // below zero; the highest tool tier gets past any minimum-tier check.
                 hit.m_damage = new HitData.DamageTypes { m_damage = Health[i] + 1f };
-                hit.m_toolTier = 32767;
+                hit.m_toolTier = short.MaxValue;
                 hit.m_point = Parts[i] ? Parts[i].bounds.center : Rock.transform.position;
                 hit.m_hitCollider = Parts[i];
                 if (Rock is MineRock5 five)
