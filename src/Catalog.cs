@@ -137,7 +137,7 @@ namespace SharedMining
                     Deposit.ComponentOn(go).GetType().Name,
                     Supported(go),
                     string.Join(",", Drops(go)),
-                    (bool)d && (d.m_spawnWhenDestroyed || d.m_spawnWhenDamaged),
+                    d && (d.m_spawnWhenDestroyed || d.m_spawnWhenDamaged),
                     d && d.m_spawnWhenDamaged ? d.m_spawnWhenDamaged.name : "",
                     d && d.m_spawnWhenDestroyed ? d.m_spawnWhenDestroyed.name : "",
                     d ? d.m_health : 0f,

@@ -69,7 +69,7 @@ internal sealed class Deposit
             }
         }
     }
-    internal static Component ComponentOn(GameObject go) => (Component)go.GetComponent<MineRock5>() ?? (Component)go.GetComponent<MineRock>() ?? go.GetComponent<Destructible>();
+    internal static Component ComponentOn(GameObject go) => go.GetComponent<MineRock5>() ?? (Component)go.GetComponent<MineRock>() ?? go.GetComponent<Destructible>();
     internal static Deposit Find(ZDOID id)
     {
         GameObject go = ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null;
@@ -381,7 +381,7 @@ internal static class MiningHud
     private static UnityEngine.UI.Text Text(RectTransform rect, int size, TextAnchor alignment, bool bold = false)
     {
         UnityEngine.UI.Text text = rect.gameObject.AddComponent<UnityEngine.UI.Text>();
-        text.font = bold ? global::Jotunn.Managers.GUIManager.Instance.AveriaSerifBold : global::Jotunn.Managers.GUIManager.Instance.AveriaSerif;
+        text.font = bold ? Jotunn.Managers.GUIManager.Instance.AveriaSerifBold : Jotunn.Managers.GUIManager.Instance.AveriaSerif;
         text.fontSize = size;
         text.alignment = alignment;
         text.color = new Color(0.97f, 0.90f, 0.72f);
@@ -397,7 +397,7 @@ internal static class MiningHud
         using MemoryStream memory = new();
         source.CopyTo(memory);
         leatherTexture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-        if (!global::Jotunn.Utils.AssetUtils.LoadImage(leatherTexture, memory.ToArray())) throw new InvalidOperationException("HUD texture failed to load");
+        if (!Jotunn.Utils.AssetUtils.LoadImage(leatherTexture, memory.ToArray())) throw new InvalidOperationException("HUD texture failed to load");
         leatherTexture.wrapMode = TextureWrapMode.Clamp;
         leatherTexture.filterMode = FilterMode.Bilinear;
         Color32[] pixels = leatherTexture.GetPixels32();
@@ -441,7 +441,7 @@ internal static class MiningHud
     }
     internal static void Draw(float progress, int miners, float oreSpeed, bool automatic)
     {
-        if (!Hud.instance || !global::Jotunn.Managers.GUIManager.Instance.AveriaSerif) return;
+        if (!Hud.instance || !Jotunn.Managers.GUIManager.Instance.AveriaSerif) return;
         if (!root) Create();
         root.SetActive(true);
         // Scale follows screen width against 1280, clamped to 0.85–1.0; at 1024 wide this gives
