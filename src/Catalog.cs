@@ -211,9 +211,9 @@ namespace SharedMining
             // pending has no token yet.
             if (token != 0 && ZRoutedRpc.instance != null)
             {
-                ZPackage reset = new ZPackage();
-                reset.Write(token);
-                ZRoutedRpc.instance.InvokeRoutedRPC("SharedMining.Stop.v1", reset);
+                ZPackage stop = new ZPackage();
+                stop.Write(token);
+                ZRoutedRpc.instance.InvokeRoutedRPC("SharedMining.Stop.v1", stop);
             }
 
             Reset(keepTap);
@@ -234,12 +234,12 @@ namespace SharedMining
 
             // IsDown is true only on the frame the key goes down, so the press below is counted
             // once per press, while IsHolding uses IsPressed for the held state.
-            bool currentlyHeld = Application.isFocused && Plugin.Instance.HoldKey.Value.IsDown();
+            bool pressed = Application.isFocused && Plugin.Instance.HoldKey.Value.IsDown();
             if (!Application.isFocused || InputBlocked())
             {
                 InputState.Clear();
             }
-            else if (currentlyHeld && InputState.Press(Time.unscaledTime))
+            else if (pressed && InputState.Press(Time.unscaledTime))
             {
                 Stop("Mining paused.");
                 return;
@@ -297,7 +297,7 @@ namespace SharedMining
 
             // A new session starts only on the frame the key goes down, with nothing running or
             // pending. Holding the key after a failed attempt does not retry every frame.
-            if (!currentlyHeld || !IsHolding() || InputBlocked() || Running || pending)
+            if (!pressed || !IsHolding() || InputBlocked() || Running || pending)
             {
                 return;
             }

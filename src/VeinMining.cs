@@ -133,7 +133,7 @@ internal sealed class Deposit
             float[] factors = Enumerable.Range(0, Health.Length).Select(i => Data.GetFloat("SharedMining.factor." + i, 0f)).ToArray();
             // Only spawns added after this index come from this call's hits, so an outer call's
             // earlier entries are skipped.
-            int oldOre = Spawned.Count;
+            int spawnedBefore = Spawned.Count;
             // The loop stops as soon as the rock is destroyed or its view becomes invalid, because
             // the last hit can remove the whole object.
             for (int i = 0; i < Parts.Length && Rock && View.IsValid(); i++)
@@ -158,7 +158,7 @@ internal sealed class Deposit
             {
                 // The next stage is found by prefab hash among the objects spawned during these
                 // hits; CaptureNativeStage adds them only while Completing is set.
-                ZNetView created = Spawned.Skip(oldOre).FirstOrDefault(v => v && v.IsValid() && v.GetZDO().GetPrefab() == expectedStage.GetStableHashCode());
+                ZNetView created = Spawned.Skip(spawnedBefore).FirstOrDefault(v => v && v.IsValid() && v.GetZDO().GetPrefab() == expectedStage.GetStableHashCode());
                 if (!created) throw new InvalidOperationException("Native ore transition did not create " + expectedStage);
                 Deposit next = new(created.GetComponent<MineRock5>());
                 // Combined slot 0 belongs to this single-piece rock, so the next stage's part i
